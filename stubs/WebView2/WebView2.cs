@@ -60,6 +60,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         static readonly Encoding Utf8 = new UTF8Encoding(false);
+        static readonly StreamWriter Output = new StreamWriter(Console.OpenStandardOutput(), Utf8) { AutoFlush = true };
         readonly Control owner;
         readonly Dictionary<string, string> folders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Thread page;
@@ -108,8 +109,6 @@ namespace Microsoft.Web.WebView2.Core
                 }));
             }
         }
-
-        static readonly StreamWriter Output = new StreamWriter(Console.OpenStandardOutput(), Utf8) { AutoFlush = true };
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
