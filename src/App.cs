@@ -141,7 +141,7 @@ internal class App : Form
     // latest.json estático: {"version","installer","sha256","notes"}. O SHA-256 do setup é conferido.
     async Task CheckUpdate(bool manual = false)
     {
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         if (manual) Post(new { type = "update-status", text = "Procurando atualização…" });
         try
