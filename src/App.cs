@@ -177,8 +177,7 @@ internal class App : Form
                     wcd.Headers[HttpRequestHeader.UserAgent] = "PrineTra/" + version;
                     await wcd.DownloadFileTaskAsync(updateBase + "/updates/" + installer + "?t=" + DateTime.UtcNow.Ticks, part);
                 }
-                string got = Sha256(part);
-                if (got != expected) { File.Delete(part); throw new InvalidDataException("assinatura SHA-256 não confere"); }
+                if (Sha256(part) != expected) { File.Delete(part); throw new InvalidDataException("assinatura SHA-256 não confere"); }
                 if (File.Exists(dest)) File.Delete(dest);
                 File.Move(part, dest);
             }
