@@ -291,5 +291,5 @@ internal class App : Form
 internal static class NativeMethods
 {
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr h);
-    [DllImport("user32.dll")] public static extern bool ShowWindow(IntPtr h, int c);
+    [DllImport("user32.dll")] public static extern bool ShowWindow(IntPtr h, int cmdShow);
 }
